@@ -20,7 +20,6 @@ using System.Runtime.InteropServices;
 using System.Runtime.Loader;
 using System.Text;
 using System.Text.Json;
-using CUO_API;
 
 namespace uo_copilot.UIHooks
 {
@@ -336,7 +335,10 @@ namespace uo_copilot.UIHooks
                 {
                     try
                     {
-                        bool success = loader.LoadAndInitialize(this, libName, args, ref t);
+                        // A client with no native library of that name is loaded as a .NET
+                        // assembly from the path as given.
+                        bool success = File.Exists(libName) ? loader.LoadAndInitialize(this, libName, args, ref t)
+                            : new UIHooks2.DllLoader().LoadAndInitialize(this, server.CUOClient, args, ref t);
                         if (!success)
                         {
                             Console.WriteLine("Failed to initialize the library");
@@ -371,6 +373,14 @@ namespace uo_copilot.UIHooks
             _setWindowTitle = new FuncPointer<dSetWindowTitle>(t.SetWindowTitleFn);
             _reflectionCmd = new FuncPointer<dOnPluginReflectionCommand>(t.ReflectionCmdFn);
         }
+        /// <summary>
+        /// The managed client's InitializeFn: it hands over the same table as the native client.
+        /// </summary>
+        private void InitializeManaged(nint exportedFuncs)
+        {
+            InitializeNative(exportedFuncs);
+        }
+
         /// <summary>
         /// Starts Client.Instance with the server stored by Run and the client version reported in
         /// this call.

@@ -3,15 +3,17 @@
  * UnmanagedCallersOnly with an (IntPtr*, int, HostBindings*) signature, and calls it through a
  * function pointer. Before the call it marshals each startup argument to an ANSI string and builds
  * the plugin assembly's own HostBindings instance. Each field of that instance is set to a
- * function pointer for a delegate bound to a method on the CuoApiDispatcher. All unmanaged blocks
+ * function pointer for a delegate bound to a method on UIHookNative. All unmanaged blocks
  * are allocated just before the Initialize call and freed right after it. The Windows or libdl
  * path can also hold one native library handle, which Dispose and the finalizer release.
  */
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
+using uo_copilot.UIHooks;
 
 namespace uo_copilot.UIHooks2
 {
@@ -72,6 +74,10 @@ namespace uo_copilot.UIHooks2
         // Disposable pattern support
         private bool _disposed;
 
+        // Delegates behind the function pointers in the client's HostBindings; the client calls
+        // them until its Initialize returns, so they must not be collected before then.
+        private readonly List<Delegate> _boundDelegates = new();
+
         // Delegate used to call Initialize in a native library (if we do our own P/Invoke).
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         private unsafe delegate void InitializeDelegate(IntPtr* argv, int argc, HostBindings* hostSetup);
@@ -90,7 +96,7 @@ namespace uo_copilot.UIHooks2
         /// Entry point. The result is whatever LoadAsManaged returns: true once a matching
         /// Initialize has been found and invoked, false if no type in the assembly has one.
         /// </summary>
-        internal unsafe bool LoadAndInitialize(CuoApiDispatcher dispatcher, string dllPath, string[] args, ref HostBindings hostSetup)
+        internal unsafe bool LoadAndInitialize(UIHookNative dispatcher, string dllPath, string[] args, ref HostBindings hostSetup)
         {
             // An empty string also raises ArgumentNullException here. These checks sit outside the
             // try, so they reach the caller unwrapped.
@@ -188,7 +194,7 @@ namespace uo_copilot.UIHooks2
         /// <summary>
         /// Calls the native "Initialize(...)" using P/Invoke (the standard CUO approach).
         /// </summary>
-        private unsafe bool InitializeNative(CuoApiDispatcher dispatcher, string dllPath, string[] args, HostBindings* hostSetup)
+        private unsafe bool InitializeNative(UIHookNative dispatcher, string dllPath, string[] args, HostBindings* hostSetup)
         {
             // We already know _libraryHandle is non-null. Let's find the initialize function pointer.
             IntPtr initFuncPtr;
@@ -272,7 +278,7 @@ namespace uo_copilot.UIHooks2
         /// Types are scanned in GetTypes order, and the first one whose Initialize passes all
         /// checks is used. The method returns false only when no type qualifies.
         /// </summary>
-        private unsafe bool LoadAsManaged(CuoApiDispatcher dispatcher, string dllPath, string[] args, HostBindings* hostSetup)
+        private unsafe bool LoadAsManaged(UIHookNative dispatcher, string dllPath, string[] args, HostBindings* hostSetup)
         {
             // 1) Load the .NET assembly from disk
             var assembly = Assembly.LoadFrom(dllPath);
@@ -345,6 +351,7 @@ namespace uo_copilot.UIHooks2
                                         // 5) Call Initialize with the same signature the native code expects
                                         //    i.e. (IntPtr* argv, int argc, HostBindingsstruct* hostSetup)
                                         managedDelegate(argv, args.Length, (HostBindings*)ptr);
+                                        GC.KeepAlive(_boundDelegates);
                                     }
                                     catch (Exception ex)
                                     {
@@ -386,7 +393,7 @@ namespace uo_copilot.UIHooks2
         /// fills each public field with a dispatcher callback, and fields that get no callback keep
         /// their default value.
         /// </summary>
-        private object BuildHostBinding(CuoApiDispatcher dispatcher, string libName)
+        private object BuildHostBinding(UIHookNative dispatcher, string libName)
         {
             var asm = Assembly.LoadFrom(libName);
 
@@ -461,6 +468,7 @@ namespace uo_copilot.UIHooks2
                     {
                         // Marshal it to a pointer
                         var fnPtr = Marshal.GetFunctionPointerForDelegate(del);
+                        _boundDelegates.Add(del);
                         // SetValue stores an IntPtr, so this throws ArgumentException if the
                         // field's type cannot hold one.
                         field.SetValue(hostBindingInstance, fnPtr);
@@ -477,12 +485,12 @@ namespace uo_copilot.UIHooks2
         /// Returns null, after writing a message to the console, when the method is missing or its
         /// signature does not fit the delegate type. The caller then skips that field.
         /// </summary>
-        private Delegate? createDelegate(CuoApiDispatcher dispatcher, Type delegateType, string methodName)
+        private Delegate? createDelegate(UIHookNative dispatcher, Type delegateType, string methodName)
         {
             if (delegateType == null)
                 return null;
 
-            // The '&' invocation we have in CuoApiDispatcher
+            // The '&' invocation we have in UIHookNative
             var methodInfo = dispatcher.GetType()
                         .GetMethod(methodName,
                             System.Reflection.BindingFlags.Public |
