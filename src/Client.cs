@@ -24,7 +24,7 @@ namespace uo_copilot
 
         public void OnTick()
         {
-                    }
+        }
 
         public void OnConnected()
         {
