@@ -115,9 +115,10 @@ namespace uo_copilot.UIHooks
 
         /// <summary>
         /// Each argument is copied to unmanaged memory as an ANSI string, and the pointer array is
-        /// pinned to serve as argv. The bindings are copied into a fresh AllocHGlobal block whose
-        /// address the library receives. That block is freed once Initialize returns or throws, so
-        /// the library can read it only during the call.
+        /// pinned for good to serve as argv. The bindings are copied into a fresh AllocHGlobal block
+        /// whose address the library receives. That block is freed once Initialize returns or
+        /// throws, so the library can read it only during the call; an exception from it passes to
+        /// the caller.
         /// </summary>
         private unsafe bool InitializeNative(UIHookNative dispatcher, string dllPath, string[] args, HostBindings* hostSetup)
         {
@@ -148,6 +149,7 @@ namespace uo_copilot.UIHooks
             {
                 nativeArgs[i] = Marshal.StringToHGlobalAnsi(args[i]);
             }
+            GCHandle.Alloc(nativeArgs, GCHandleType.Pinned);
 
             fixed (IntPtr* nativePtr = nativeArgs)
             {
@@ -169,6 +171,7 @@ namespace uo_copilot.UIHooks
                     }
                     catch (Exception)
                     {
+                        throw;
                     }
                     finally
                     {
@@ -177,8 +180,8 @@ namespace uo_copilot.UIHooks
                 }
             }
 
-            // Note: We intentionally don't free the native args array here
-            // as it might be needed by the loaded DLL later
+            // Note: We intentionally don't free the native args array here, and its handle keeps
+            // it pinned, as it might be needed by the loaded DLL later
 
             return true;
         }

@@ -218,21 +218,21 @@ namespace uo_copilot.UIHooks
         /// </summary>
         public UIHookNative()
         {
-            _initCuoFunctionsDel = new(Marshal.GetFunctionPointerForDelegate<dOnPluginBindCuoFunctions>(InitializeNative));
-            _loadPluginDel = new(Marshal.GetFunctionPointerForDelegate<dOnPluginLoad>(LoadPlugin));
-            _tickPluginDel = new(Marshal.GetFunctionPointerForDelegate<dOnPluginTick>(Tick));
-            _closingPluginDel = new(Marshal.GetFunctionPointerForDelegate<dOnPluginClose>(Closing));
-            _connectedDel = new(Marshal.GetFunctionPointerForDelegate<dOnPluginConnection>(Connected));
-            _disconnectedDel = new(Marshal.GetFunctionPointerForDelegate<dOnPluginConnection>(Disconnected));
-            _packetInPluginDel = new(Marshal.GetFunctionPointerForDelegate<dOnPluginPacketInOut>(PacketIn));
-            _packetOutPluginDel = new(Marshal.GetFunctionPointerForDelegate<dOnPluginPacketInOut>(PacketOut));
-            _hotkeyPluginDel = new(Marshal.GetFunctionPointerForDelegate<dOnHotkey>(Hotkey));
-            _mousePluginDel= new(Marshal.GetFunctionPointerForDelegate<dOnMouse>(Mouse));
-            _updatePlayerPosDel = new(Marshal.GetFunctionPointerForDelegate<dOnUpdatePlayerPosition>(UpdatePlayerPos));
-            _focusGainedDel = new(Marshal.GetFunctionPointerForDelegate<dOnPluginFocusWindow>(FocusGained));
-            _focusLostDel = new(Marshal.GetFunctionPointerForDelegate<dOnPluginFocusWindow>(FocusLost));
-            _sdlEventDel = new(Marshal.GetFunctionPointerForDelegate<dOnPluginSdlEvent>(SdlEvent));
-            _cmdListDel = new(Marshal.GetFunctionPointerForDelegate<dOnPluginCommandList>(CmdList));
+            _initCuoFunctionsDel = new(InitializeNative);
+            _loadPluginDel = new(LoadPlugin);
+            _tickPluginDel = new(Tick);
+            _closingPluginDel = new(Closing);
+            _connectedDel = new(Connected);
+            _disconnectedDel = new(Disconnected);
+            _packetInPluginDel = new(PacketIn);
+            _packetOutPluginDel = new(PacketOut);
+            _hotkeyPluginDel = new(Hotkey);
+            _mousePluginDel= new(Mouse);
+            _updatePlayerPosDel = new(UpdatePlayerPos);
+            _focusGainedDel = new(FocusGained);
+            _focusLostDel = new(FocusLost);
+            _sdlEventDel = new(SdlEvent);
+            _cmdListDel = new(CmdList);
         }
 
         /// <summary>
@@ -349,7 +349,16 @@ namespace uo_copilot.UIHooks
                         Console.WriteLine($"Error loading library: {ex.Message}");
                     }
                 }
+
+                Marshal.FreeHGlobal(hostSetupPtr);
             }
+
+            foreach (var argPtr in nativeArgs)
+                Marshal.FreeHGlobal(argPtr);
+
+            // The delegates behind the callback pointers live as long as this instance, and the
+            // client calls them until its Initialize returns.
+            GC.KeepAlive(this);
         }
 
         /// <summary>
@@ -583,8 +592,8 @@ namespace uo_copilot.UIHooks
         }
 
         /// <summary>
-        /// Pins args and passes the address of its characters, along with capitalize, to the
-        /// client's cliloc function, then reads the returned pointer as an ANSI string. An absent
+        /// Passes args as a zero-terminated UTF-8 string, along with capitalize, to the client's
+        /// cliloc function, then reads the returned pointer as an ANSI string. An absent
         /// client function gives an empty string. A null args passes a zero pointer, and a zero
         /// result makes PtrToStringAnsi return null, so the result can be null.
         /// </summary>
@@ -598,7 +607,7 @@ namespace uo_copilot.UIHooks
             {
                 unsafe
                 {
-                    fixed (char* textPtr = args)
+                    fixed (byte* textPtr = args != null ? Encoding.UTF8.GetBytes(args + "\0") : null)
                     {
                         var resultObj = getClilocDelegate.DynamicInvoke(cliloc, (IntPtr)textPtr, capitalize);
                         IntPtr result = resultObj != null ? (IntPtr)resultObj : IntPtr.Zero;
@@ -797,9 +806,9 @@ namespace uo_copilot.UIHooks
         }
 
         /// <summary>
-        /// Pairs an unmanaged function pointer with a delegate of type T created over it. A zero
-        /// pointer gives a null Delegate, which is how the callers above detect a missing client
-        /// function.
+        /// Pairs an unmanaged function pointer with a delegate of type T created over it, or with
+        /// the delegate it was made from, which it keeps from collection. A zero pointer gives a
+        /// null Delegate, which is how the callers above detect a missing client function.
         /// </summary>
         private sealed class FuncPointer<T> where T : Delegate
         {
@@ -811,6 +820,12 @@ namespace uo_copilot.UIHooks
             {
                 _delegate = ptr != IntPtr.Zero ? Marshal.GetDelegateForFunctionPointer<T>(ptr) : default!;
                 _ptr = ptr;
+            }
+
+            public FuncPointer(T del)
+            {
+                _delegate = del;
+                _ptr = Marshal.GetFunctionPointerForDelegate(del);
             }
 
             public T Delegate => _delegate;

@@ -253,7 +253,7 @@ namespace uo_copilot.UIHooks2
                 }
                 catch (Exception ex)
                 {
-                    // Log or handle exceptions from within the library
+                    throw;
                 }
                 finally
                 {
@@ -326,7 +326,7 @@ namespace uo_copilot.UIHooks2
                                     // own HostBindings type, built by reflection. Its function
                                     // pointer fields are filled from the dispatcher.
                                     var hostBindingInstance = BuildHostBinding(dispatcher, dllPath);
-                                    var size = Marshal.SizeOf<HostBindings>();
+                                    var size = Marshal.SizeOf(hostBindingInstance);
 
 
 
@@ -355,7 +355,7 @@ namespace uo_copilot.UIHooks2
                                     }
                                     catch (Exception ex)
                                     {
-                                        // e.g. logging
+                                        throw;
                                     }
                                     finally
                                     {
@@ -363,8 +363,8 @@ namespace uo_copilot.UIHooks2
                                         Marshal.FreeHGlobal(ptr);
                                     }
                                 }
-                                // Reached whether or not Initialize threw, since the inner catch
-                                // absorbs any exception from the call.
+                                // Reached once Initialize has returned; the inner catch passes any
+                                // exception from the call on to LoadAndInitialize.
                                 return true;
                             }
                             finally

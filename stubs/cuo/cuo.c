@@ -6,7 +6,6 @@
  * were given. Lines it prints start with "client:".
  */
 #include <ctype.h>
-#include <stdint.h>
 #include <stdio.h>
 #include <string.h>
 
@@ -30,7 +29,7 @@ typedef struct {
 
 typedef struct {
     void (*CastSpellFn)(int index);
-    char *(*GetClilocFn)(int cliloc, const uint16_t *args, int capitalize);
+    char *(*GetClilocFn)(int cliloc, const char *args, int capitalize);
     short (*PacketLengthFn)(int id);
     int (*GetPlayerPositionFn)(int *x, int *y, int *z);
     int (*RequestMoveFn)(int dir, int run);
@@ -56,18 +55,11 @@ static void CastSpell(int index)
     printf("client: cast spell %d\n", index);
 }
 
-/* Returns the number and the UTF-16 args narrowed to ASCII; capitalize uppercases the first letter. */
-static char *GetCliloc(int cliloc, const uint16_t *args, int capitalize)
+/* Returns the number and the args; capitalize uppercases the first letter. */
+static char *GetCliloc(int cliloc, const char *args, int capitalize)
 {
     static char text[256];
-    int n = snprintf(text, sizeof text, "cliloc %d", cliloc);
-    if (args && *args)
-    {
-        text[n++] = ' ';
-        for (; *args && n < (int)sizeof text - 1; args++)
-            text[n++] = (char)(*args < 128 ? *args : '?');
-        text[n] = 0;
-    }
+    snprintf(text, sizeof text, args && *args ? "cliloc %d %s" : "cliloc %d", cliloc, args);
     if (capitalize)
         text[0] = (char)toupper((unsigned char)text[0]);
     return text;

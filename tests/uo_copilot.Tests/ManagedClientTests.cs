@@ -3,7 +3,6 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Runtime.Loader;
-using System.Threading;
 using uo_copilot.UIHooks;
 using Xunit;
 
@@ -14,15 +13,9 @@ namespace uo_copilot.Tests
         [Fact]
         public void ManagedClientPlaysTheSessionThroughUIHooks2()
         {
-            // Collections while the client runs must not take the callbacks it was handed.
-            bool playing = true;
-            var collector = new Thread(() => { while (Volatile.Read(ref playing)) GC.Collect(); });
-            collector.Start();
             string[] ticks = Enumerable.Repeat("tick", 200).ToArray();
 
-            string output = Session.Play([Session.ManagedClient, "connect", .. ticks, "in:1b0102", .. ticks, "disconnect"]);
-            Volatile.Write(ref playing, false);
-            collector.Join();
+            string output = Session.PlayWhileCollecting([Session.ManagedClient, "connect", .. ticks, "in:1b0102", .. ticks, "disconnect"]);
 
             Session.AssertInOrder(output, $"Client started: server {Session.ManagedClient}, client version 0x07006603",
                 "Client connected", "Packet received: id 0x1B, length 3", "client: in -> 1, 1b0102 (3)",

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using uo_copilot.UIHooks;
 using Xunit;
@@ -41,8 +42,9 @@ namespace uo_copilot.Tests
         [Fact]
         public void SessionEventsReachTheAssistantAndAnswersReachTheClient()
         {
-            string output = Session.Play(Session.NativeClient, "connect", "tick", "key:65:0:1", "mouse:1:2",
-                "pos:10:20:0", "focus", "blur", "sdl", "cmds", "disconnect");
+            string[] ticks = Enumerable.Repeat("tick", 200).ToArray();
+            string output = Session.PlayWhileCollecting([Session.NativeClient, "connect", .. ticks, "key:65:0:1", "mouse:1:2",
+                "pos:10:20:0", "focus", "blur", "sdl", "cmds", .. ticks, "disconnect"]);
 
             Session.AssertInOrder(output, "Client connected",
                 "Hotkey: key 65, mod 0, pressed True", "client: key 65 -> 1",

@@ -4,6 +4,7 @@
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Threading;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -29,6 +30,28 @@ namespace uo_copilot.Tests
         /// Starts the program as its users do and returns what it and the client printed.
         /// </summary>
         public static string Play(params string[] args) => Capture(() => Program.Main(args));
+
+        /// <summary>
+        /// Plays with collections running all along, which must not take the callbacks the client
+        /// was handed.
+        /// </summary>
+        public static string PlayWhileCollecting(params string[] args)
+        {
+            bool playing = true;
+            using var collecting = new ManualResetEventSlim();
+            var collector = new Thread(() => { while (Volatile.Read(ref playing)) { GC.Collect(); collecting.Set(); Thread.Sleep(1); } });
+            collector.Start();
+            collecting.Wait();
+            try
+            {
+                return Play(args);
+            }
+            finally
+            {
+                Volatile.Write(ref playing, false);
+                collector.Join();
+            }
+        }
 
         /// <summary>
         /// The client stand-in prints to file descriptor 1, so that descriptor goes to a file
