@@ -13,7 +13,6 @@ namespace uo_copilot
 
         public Persistence.Server? Server { get; private set; }
         public uint ClientVersion { get; private set; }
-        public bool IsConnected { get; private set; }
 
         public void Start(Persistence.Server server, uint clientVersion)
         {
@@ -28,13 +27,11 @@ namespace uo_copilot
 
         public void OnConnected()
         {
-            IsConnected = true;
             Log.Debug("Client connected");
         }
 
         public void OnDisconnected()
         {
-            IsConnected = false;
             Log.Debug("Client disconnected");
         }
 
