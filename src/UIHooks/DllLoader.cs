@@ -6,7 +6,6 @@
  * open until Dispose or the finalizer releases it, using the call that matches the platform
  * detected in the constructor.
  */
-using uo_copilot.UIHooks;
 using System;
 using System.IO;
 using System.Runtime.CompilerServices;

@@ -8,18 +8,13 @@
  * default until InitializeNative has run.
  */
 using System;
-using Newtonsoft.Json.Linq;
-using uo_copilot;
 using System.Buffers;
-using System.Diagnostics.Contracts;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Runtime.Loader;
 using System.Text;
-using System.Text.Json;
 
 namespace uo_copilot.UIHooks
 {

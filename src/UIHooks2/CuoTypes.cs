@@ -3,15 +3,9 @@
  * ClassicUO.UnmanagedAssistantHost for one named after the given name with a leading "d",
  * returning that type or null.
  */
-using Newtonsoft.Json.Linq;
-using uo_copilot;
 using System;
-using System.Buffers;
-using System.Data.Common;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.CompilerServices;
-using System.Runtime.Loader;
 
 #nullable enable
 
