@@ -168,10 +168,6 @@ namespace uo_copilot.UIHooks
                         // Call the initialize function
                         initExported(nativePtr, args.Length, (HostBindings*)hostSetupPtr);
                     }
-                    catch (Exception)
-                    {
-                        throw;
-                    }
                     finally
                     {
                         Marshal.FreeHGlobal(hostSetupPtr);

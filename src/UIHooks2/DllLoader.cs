@@ -251,10 +251,6 @@ namespace uo_copilot.UIHooks2
                     // Invoke the native 'Initialize' method
                     managedDelegate(argv, args.Length, (HostBindings*)ptr);
                 }
-                catch (Exception ex)
-                {
-                    throw;
-                }
                 finally
                 {
                     // free setup
@@ -353,18 +349,14 @@ namespace uo_copilot.UIHooks2
                                         managedDelegate(argv, args.Length, (HostBindings*)ptr);
                                         GC.KeepAlive(_boundDelegates);
                                     }
-                                    catch (Exception ex)
-                                    {
-                                        throw;
-                                    }
                                     finally
                                     {
                                         // free setup
                                         Marshal.FreeHGlobal(ptr);
                                     }
                                 }
-                                // Reached once Initialize has returned; the inner catch passes any
-                                // exception from the call on to LoadAndInitialize.
+                                // Reached once Initialize has returned; an exception from the call
+                                // passes on to LoadAndInitialize.
                                 return true;
                             }
                             finally
