@@ -159,8 +159,6 @@ namespace uo_copilot.UIHooks
                     // assigned into it.
                     ref HostBindings t = ref Unsafe.AsRef<HostBindings>(hostSetupPtr.ToPointer());
 
-                    t.InitializeFn = (*hostSetup).InitializeFn;
-
                     t = *hostSetup;
 
                     try

@@ -242,7 +242,6 @@ namespace uo_copilot.UIHooks2
                 var ptr = Marshal.AllocHGlobal(size);
 
                 ref HostBindings setup = ref Unsafe.AsRef<HostBindings>(ptr.ToPointer());
-                setup.InitializeFn = hostSetup->InitializeFn;
                 // Copies the whole struct, so every field in the block ends up matching hostSetup.
                 setup = *hostSetup;
 
