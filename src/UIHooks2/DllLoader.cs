@@ -275,11 +275,11 @@ namespace uo_copilot.UIHooks2
         /// </summary>
         private unsafe bool LoadAsManaged(UIHookNative dispatcher, string dllPath, string[] args, HostBindings* hostSetup)
         {
-            // 1) Load the .NET assembly from disk
+            // Load the .NET assembly from disk
             var assembly = Assembly.LoadFrom(dllPath);
 
-            // 2) Look through its exported/public types for one that has
-            //    a static method named Initialize annotated with [UnmanagedCallersOnly].
+            // Look through its exported/public types for one that has
+            // a static method named Initialize annotated with [UnmanagedCallersOnly].
             foreach (var type in assembly.GetTypes())
             {
                 // GetMethod by name alone throws AmbiguousMatchException if a type has several
@@ -308,7 +308,7 @@ namespace uo_copilot.UIHooks2
                             methodParams[2].ParameterType.IsPointer &&
                             methodParams[2].ParameterType.GetElementType().Name == "HostBindings")
                         {
-                            // 3) Convert arguments just like a native library would
+                            // Convert arguments just like a native library would
                             IntPtr[] ansiArgs = new IntPtr[args.Length];
                             for (int i = 0; i < args.Length; i++)
                                 ansiArgs[i] = Marshal.StringToHGlobalAnsi(args[i]);
@@ -338,13 +338,13 @@ namespace uo_copilot.UIHooks2
                                         // auto-marshals them into `IntPtr` by default.
                                         Marshal.StructureToPtr(hostBindingInstance, ptr, false);
 
-                                        // 2) Get the function pointer
+                                        // Get the function pointer
                                         IntPtr fnPtr = initMethod.MethodHandle.GetFunctionPointer();
 
-                                        // 4) Create a delegate for that function pointer so we can call it from managed code
+                                        // Create a delegate for that function pointer so we can call it from managed code
                                         var managedDelegate = Marshal.GetDelegateForFunctionPointer<InitializeDelegate>(fnPtr);
-                                        // 5) Call Initialize with the same signature the native code expects
-                                        //    i.e. (IntPtr* argv, int argc, HostBindingsstruct* hostSetup)
+                                        // Call Initialize with the same signature the native code expects
+                                        // i.e. (IntPtr* argv, int argc, HostBindings* hostSetup)
                                         managedDelegate(argv, args.Length, (HostBindings*)ptr);
                                         GC.KeepAlive(_boundDelegates);
                                     }
