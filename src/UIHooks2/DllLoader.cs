@@ -484,12 +484,12 @@ namespace uo_copilot.UIHooks2
             // The '&' invocation we have in UIHookNative
             var methodInfo = dispatcher.GetType()
                         .GetMethod(methodName,
-                            System.Reflection.BindingFlags.Public |
-                            System.Reflection.BindingFlags.NonPublic |
-                            System.Reflection.BindingFlags.Instance |
-                            System.Reflection.BindingFlags.Static
+                            BindingFlags.Public |
+                            BindingFlags.NonPublic |
+                            BindingFlags.Instance |
+                            BindingFlags.Static
                             // note: no BindingFlags.FlattenHierarchy
-                            | System.Reflection.BindingFlags.DeclaredOnly 
+                            | BindingFlags.DeclaredOnly 
                             );
 
 
@@ -502,8 +502,7 @@ namespace uo_copilot.UIHooks2
                     // For an instance method, dispatcher becomes the target. For a static method,
                     // it is bound as the first argument, so the static method must take it as its
                     // first parameter.
-                    var del = Delegate.CreateDelegate(delegateType, dispatcher, methodInfo);
-                    return del;
+                    return Delegate.CreateDelegate(delegateType, dispatcher, methodInfo);
                 }
                 catch (Exception ex)
                 {
