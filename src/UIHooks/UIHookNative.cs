@@ -270,7 +270,7 @@ namespace uo_copilot.UIHooks
                 var success = SetDllDirectory(Path.GetDirectoryName(libName));
                 if (!success)
                 {
-                    Utility.Log.Debug($"Failed to set DLL directory.");
+                    Utility.Log.Debug("Failed to set DLL directory.");
                     return;
                 }
             }
@@ -393,9 +393,6 @@ namespace uo_copilot.UIHooks
         {
             Utility.Log.Debug("LoadPlugin");
             Client.Instance.Start(m_Server, clientVersion);
-
-            string? path = Marshal.PtrToStringAnsi(pluginPathPtr);
-            string? assetPath = Marshal.PtrToStringAnsi(assetsPathPtr);
         }
 
         /// <summary>
@@ -461,8 +458,7 @@ namespace uo_copilot.UIHooks
 
         internal int SdlEvent(IntPtr ev)
         {
-            int eventPtr = 0;
-            return eventPtr;
+            return 0;
         }
 
         /// <summary>
@@ -576,11 +572,11 @@ namespace uo_copilot.UIHooks
             Utility.Log.Debug("CastSpell");
             if (_castSpell != null)
             {
-                // Get the Delegate field via reflection
-                var delegateField = _castSpell.GetType().GetProperty("Delegate");
-                if (delegateField != null)
+                // Get the Delegate property via reflection
+                var delegateProperty = _castSpell.GetType().GetProperty("Delegate");
+                if (delegateProperty != null)
                 {
-                    var castSpellDelegate = delegateField.GetValue(_castSpell) as Delegate;
+                    var castSpellDelegate = delegateProperty.GetValue(_castSpell) as Delegate;
                     castSpellDelegate?.DynamicInvoke(index);
                 }
             }
