@@ -761,7 +761,6 @@ namespace uo_copilot.UIHooks
                 fixed (char* ptr = title)
                 {
                     Encoding.UTF8.GetBytes(ptr, title.Length, textPtr, requiredSize);
-                    textPtr[requiredSize] = 0; // Ensure null termination
 
                     // Invoke the delegate
                     setWindowTitleDelegate.DynamicInvoke((IntPtr)textPtr);
